@@ -55,7 +55,7 @@ internal static class Program
         KeyReadResult read = RunInBackground(SentinelKeyReader.GetKeysAsync);
 
         // Any status other than OK ends the launcher with a message.
-        if (read.Status != KeyReadStatus.OK)
+        if (read.Status != KeyReadStatus.Ok)
         {
             (string msg, MessageBoxIcon icon) = KeyReadMessage(read);
             MessageBox.Show(msg, CAPTION, MessageBoxButtons.OK, icon);

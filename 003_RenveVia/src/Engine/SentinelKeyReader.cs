@@ -27,6 +27,12 @@ internal enum KeyReadStatus
     InvalidResponse,
 }
 
+/// <summary>Chiave fisica letta dal Sentinel LM (solo vendor 89975).</summary>
+internal sealed record HaspKey(string HaspId, string Type);
+
+/// <summary>Esito della lettura: stato, chiavi trovate ed eventuale dettaglio dell'errore.</summary>
+internal sealed record KeyReadResult(KeyReadStatus Status, List<HaspKey> Keys, string? Detail);
+
 /// <summary>
 /// Legge le chiavi fisiche (soft e hardware) via HTTP da http://localhost:1947/_int_/tab_dev.html,
 /// filtrando SOLO le chiavi con ven == 89975 (Vendor ID Autodesk).

@@ -8,9 +8,9 @@ namespace RenveVia.Engine;
 internal static class V2CApplyOrchestrator
 {
     /// <summary>Upload del .v2c nel Sentinel LM e mappatura dell'esito.</summary>
-    public static async Task<V2CApplyResult> ApplyAsync(string v2cFilePath)
+    public static async Task<V2CApplyResult> ApplyAsync(string v2cFilePath, CancellationToken ct = default)
     {
-        var lmResult = await HaspLmUploader.UploadAsync(v2cFilePath).ConfigureAwait(false);
+        var lmResult = await HaspLmUploader.UploadAsync(v2cFilePath, ct).ConfigureAwait(false);
         return FromUpload(lmResult);
     }
 
