@@ -18,9 +18,12 @@ xvfb=()
 
 passed=0; failed=0
 for dll in */tests/bin/Debug/net48/*.Tests.dll; do
-  out=$("${xvfb[@]}" mono "$runner" "$dll" -nologo -noshadow 2>&1)
+  # Each test assembly gets a home of its own: its registry (Mono keeps HKCU there), AppData and logs.
+  home=$(mktemp -d)
+  out=$(HOME="$home" XDG_CONFIG_HOME= XDG_DATA_HOME= "${xvfb[@]}" mono "$runner" "$dll" -nologo -noshadow 2>&1)
   rc=$?
   echo "$out"
+  rm -rf "$home"
   line=$(echo "$out" | grep -Eo 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' | tail -1)
   if [ -z "$line" ]; then failed=$((failed + 1)); continue; fi
   read -r total errors fails skipped < <(echo "$line" | grep -Eo '[0-9]+' | tr '\n' ' ')

@@ -1,5 +1,7 @@
 #!/usr/bin/env bash
-# Starts one program the way its user starts it: bash run.sh RenveVia
+# Starts one program the way its user starts it:
+#   bash run.sh RenveVia
+#   bash run.sh PridaRio [options]     (options as PridaRio --help lists; exit code passed on)
 # Uses $DISPLAY when set, else a virtual X server of its own.
 set -uo pipefail
 cd "$(dirname "$0")"
@@ -7,7 +9,8 @@ part="${1:-}"; shift || true
 
 case "$part" in
   RenveVia) exe=003_RenveVia/bin/Debug/net48/RenveVia.exe ;;
-  *) echo "usage: bash run.sh RenveVia" >&2; exit 2 ;;
+  PridaRio) exe=002_PridaRio/bin/Debug/net48/PridaRio.exe ;;
+  *) echo "usage: bash run.sh RenveVia | PridaRio [options]" >&2; exit 2 ;;
 esac
 
 [ -f "$exe" ] || dotnet build Program.sln -nologo -v:q -clp:ErrorsOnly || exit 1

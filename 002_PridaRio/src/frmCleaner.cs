@@ -923,9 +923,8 @@ public partial class frmCleaner : System.Windows.Forms.Form
 		using WinForms.FolderBrowserDialog dialog = new()
 		{
 			Description = "Seleziona la cartella di backup da ripristinare",
-			UseDescriptionForTitle = true,
 			// Da amministratore parte dai backup per tutti gli utenti, se esistono.
-			InitialDirectory = Elevation.IsElevated && Directory.Exists(RegistryBackup.MachineRoot)
+			SelectedPath = Elevation.IsElevated && Directory.Exists(RegistryBackup.MachineRoot)
 				? RegistryBackup.MachineRoot
 				: RegistryBackup.DefaultRoot
 		};

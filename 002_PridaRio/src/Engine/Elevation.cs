@@ -43,7 +43,10 @@ internal static class Elevation
     private static string GetCurrentUserSid()
     {
         using var id = WindowsIdentity.GetCurrent();
-        return id.User?.Value ?? string.Empty;
+        // Where the runtime does not implement User (Mono), the SID stays unknown rather than
+        // failing the type initializer.
+        try { return id.User?.Value ?? string.Empty; }
+        catch (NotImplementedException) { return string.Empty; }
     }
 
     /// <summary>

@@ -27,14 +27,14 @@ internal sealed class FileLog : IProgress<string>
         _forward = forward;
     }
 
-    /// <param name="prefix">File name prefix, e.g. "clean" or "diagnose".</param>
-    /// <param name="folder">
+    /// <param name="kind">File name prefix, e.g. "clean" or "diagnose".</param>
+    /// <param name="dedicatedFolder">
     /// Where to write. Left out to use <see cref="DefaultFolder"/>.
     /// </param>
-    public static FileLog Create(string prefix, IProgress<string>? forward,
-                                 string? folder = null)
+    public static FileLog Create(string kind, IProgress<string>? progress = null,
+                                 string? dedicatedFolder = null)
     {
-        folder ??= DefaultFolder;
+        var folder = dedicatedFolder ?? DefaultFolder;
         try
         {
             Directory.CreateDirectory(folder);
@@ -50,7 +50,7 @@ internal sealed class FileLog : IProgress<string>
 
         // The stamp matches BackupRetention's yyyyMMdd-HHmmss pattern, so pruning dates logs by
         // name. Two logs with the same prefix in the same second share one file.
-        return new FileLog(Path.Combine(folder, $"{prefix}-{DateTime.Now:yyyyMMdd-HHmmss}.log"), forward);
+        return new FileLog(Path.Combine(folder, $"{kind}-{DateTime.Now:yyyyMMdd-HHmmss}.log"), progress);
     }
 
     public void Report(string message)

@@ -59,7 +59,7 @@ internal static class ProfileCleanupRunner
         var result = new ProfileCleanupResult();
         // When HKCU is not the launching user's hive, the log is written under
         // FileLog.MachineFolder.
-        var log = FileLog.Create("profile-clean", progress: null, machineFolder: Elevation.HkcuIsLaunchingUser ? null : FileLog.MachineFolder);
+        var log = FileLog.Create("profile-clean", progress: null, dedicatedFolder: Elevation.HkcuIsLaunchingUser ? null : FileLog.MachineFolder);
         result.LogPath = log.FilePath;
         log.Report($"[Clean] {targets.Count} item(s) selected");
 

@@ -12,13 +12,15 @@ internal static class RegistryCleaner
         // For version 8 this is Software\…\8.0\Plug-Ins. The returned paths are relative to HKCU,
         // so they can go straight to ExportKeyToRegFile and DeleteKey.
         var root = $@"Software\McNeel\Rhinoceros\{rhino.Version}.0\Plug-Ins";
+        // The classifier is created once and reused for every subkey. It reads and closes the same
+        // Plug-Ins keys, so it runs before plugInsKey is opened: on Mono, closing one handle of a
+        // key invalidates the other handles open on it.
+        var classifier = SmartPluginClassifier.FromRegistry();
         using var plugInsKey = Registry.CurrentUser.OpenSubKey(root);
         // A missing Plug-Ins key gives an empty list, not an error.
         if (plugInsKey == null)
             return result;
 
-        // The classifier is created once and reused for every subkey.
-        var classifier = SmartPluginClassifier.FromRegistry();
         foreach (var guidSub in plugInsKey.GetSubKeyNames())
         {
             using var guidKey = plugInsKey.OpenSubKey(guidSub);

@@ -5,7 +5,7 @@ namespace PridaRio.Engine;
 /// <summary>Headless cleaning run for --silent mode (used by the installer). Operates on HKCU only.</summary>
 internal static class SilentCleaner
 {
-    public static SilentCleanOutcome Run(bool cleanV8, bool cleanV9)
+    public static SilentCleanOutcome Run(bool rhino8, bool rhino9)
     {
         Console.WriteLine("[PridaRio] Silent install mode started");
 
@@ -26,8 +26,8 @@ internal static class SilentCleaner
         // Only 8 and 9 can be requested, and 8 is handled first. Version 7 may be detected but is
         // never cleaned here.
         var versions = new List<int>();
-        if (cleanV8) versions.Add(8);
-        if (cleanV9) versions.Add(9);
+        if (rhino8) versions.Add(8);
+        if (rhino9) versions.Add(9);
 
         var detected = RhinoDetector.Detect();
         var anyIssue = false;
