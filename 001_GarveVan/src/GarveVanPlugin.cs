@@ -304,7 +304,7 @@ public class GarveVanPlugin : PlugIn
         bool betaActive)
     {
         using var dlg = new UpdateDialog(items, settings.Channel, stableActive, betaActive,
-            isReinstallMode: true);
+            reinstallMode: true);
         if (dlg.ShowDialog() != DialogResult.OK)
         {
             return;
@@ -371,7 +371,7 @@ public class GarveVanPlugin : PlugIn
             // IsExpired false: these packages are all installable/reinstallable
             items.Add(new UpdateInfo(
                 res.PackageId, instVer, res.Version, res.YakUrl, res.Source,
-                isExpired: false, isSilentUpdate: false, expireDate: "—"));
+                IsNewInstall: false, IsExpired: false, ExpirationDisplay: "—"));
         }
 
         return items;
@@ -554,6 +554,13 @@ public class GarveVanPlugin : PlugIn
 
     static void ShowXmlPreview(string url, string xml)
     {
+        if (!DEBUG_SHOW_XML_PREVIEW)
+        {
+            return;
+        }
+
+        using var dlg = new XmlPreviewDialog(url, xml);
+        dlg.ShowDialog();
     }
 
     /// <summary>

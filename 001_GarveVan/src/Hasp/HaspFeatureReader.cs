@@ -16,7 +16,7 @@ internal static class HaspFeatureReader
     /// service can stall a caller.
     /// </summary>
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(5) };
-    private const string VENDOR_ID = "YOUR_VENDOR_ID";
+    private const string VENDOR_ID = "89975";
     /// <summary>
     /// Page of the local Sentinel LDK service on port 1947. {0} receives the key id.
     /// </summary>

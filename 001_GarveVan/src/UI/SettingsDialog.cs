@@ -213,7 +213,7 @@ internal partial class SettingsDialog : Form
             fileName = dlg.FileName;
         }
 
-        var result = await V2CApplicator.ApplyAsync(fileName);
+        var result = await V2CApplyOrchestrator.ApplyAsync(fileName);
 
         ShowV2CResult(result);
 

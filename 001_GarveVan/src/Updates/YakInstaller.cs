@@ -25,9 +25,9 @@ internal static class YakInstaller
         UpdateInfo update,
         string tempFolder,
         RhinoDoc? doc,
-        IProgress<int>? progress,
-        IProgress<string>? detailProgress,
-        CancellationToken ct)
+        IProgress<int>? progress = null,
+        IProgress<string>? detailProgress = null,
+        CancellationToken ct = default)
     {
         var filename = $"{update.PackageId}-{update.AvailableVersion}.yak";
         var tempPath = Path.Combine(tempFolder, filename);
@@ -45,8 +45,8 @@ internal static class YakInstaller
 
             var totalBytes = response.Content.Headers.ContentLength ?? -1L;
 
-            await using (var fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
-            await using (var responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+            using (var fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (var responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
             {
             detailProgress?.Report($"Downloading {filename}...");
             var buffer = new byte[81920];
