@@ -47,7 +47,13 @@ internal static class Program
         RhinoApp.WriteLine($"{assembly.GetName().Name} loaded: {string.Join(", ", commands.Keys)}");
 
         Application.Idle += (_, _) => RhinoApp.RaiseIdle();
+        // One message to handle, so the loop goes idle (and raises Idle) as soon as it starts.
+        ui.BeginInvoke((Action)(() => { }));
         new Thread(() => ReadCommands(ui, commands)) { IsBackground = true }.Start();
+        // An Exit run inside a dialog's own loop ends only that loop; this ends the main one.
+        var exitCheck = new System.Windows.Forms.Timer { Interval = 200 };
+        exitCheck.Tick += (_, _) => { if (RhinoApp.Exiting) Application.ExitThread(); };
+        exitCheck.Start();
         Application.Run();
         return 0;
     }

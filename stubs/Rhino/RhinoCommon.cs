@@ -27,14 +27,20 @@ namespace Rhino
                 UiThread.BeginInvoke(method, args);
         }
 
-        /// <summary>Raises Closing, then ends the host's message loop.</summary>
+        /// <summary>Raises Closing, closes the open windows (dialogs included) and ends the host's message loop.</summary>
         public static void Exit()
         {
+            Exiting = true;
             Closing?.Invoke(null, EventArgs.Empty);
-            Application.Exit();
+            foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+                form.Close();
+            Application.ExitThread();
         }
 
         internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
+
+        /// <summary>Set by Exit; the host ends its loop once no dialog's loop holds it.</summary>
+        internal static bool Exiting { get; private set; }
     }
 
     public class RhinoDoc
