@@ -13,11 +13,11 @@ public class HostTests
     private static int Count(string line) =>
         File.Exists(LogPath) ? File.ReadAllLines(LogPath).Count(l => l.EndsWith(line)) : 0;
 
-    private static void WaitFor(Func<bool> done)
+    private static void WaitFor(Func<bool> done, System.Text.StringBuilder output)
     {
         var until = DateTime.UtcNow.AddSeconds(30);
         while (!done() && DateTime.UtcNow < until) Thread.Sleep(100);
-        Assert.True(done());
+        lock (output) Assert.True(done(), output.ToString());
     }
 
     [Fact]
@@ -44,13 +44,13 @@ public class HostTests
         try
         {
             // G1: the first Idle runs the startup flow, which finds no key.
-            WaitFor(() => Count("OnLoad: nessuna chiave HASP rilevata.") == startup + 1);
+            WaitFor(() => Count("OnLoad: nessuna chiave HASP rilevata.") == startup + 1, output);
 
             host.StandardInput.WriteLine("MIBERIO_Update");
-            WaitFor(() => Count("OnLoad: nessuna chiave HASP rilevata.") == startup + 2);
+            WaitFor(() => Count("OnLoad: nessuna chiave HASP rilevata.") == startup + 2, output);
 
             host.StandardInput.WriteLine("MIBERIO_LicenceSettings");
-            WaitFor(() => Count("MIBERIOUpdatesSettings: nessuna chiave HASP rilevata.") == settings + 1);
+            WaitFor(() => Count("MIBERIOUpdatesSettings: nessuna chiave HASP rilevata.") == settings + 1, output);
 
             host.StandardInput.WriteLine("Exit");
             Assert.True(host.WaitForExit(30_000));

@@ -24,6 +24,8 @@ internal static class Program
         var ui = new Control();
         ui.CreateControl();
         RhinoApp.UiThread = ui;
+        // Exit may come from inside a dialog's own loop, which would survive ending the main one.
+        RhinoApp.EndHost = () => Environment.Exit(0);
 
         var assembly = Assembly.LoadFrom(Path.GetFullPath(args[0]));
         var types = assembly.GetTypes().Where(t => !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
@@ -50,10 +52,6 @@ internal static class Program
         // One message to handle, so the loop goes idle (and raises Idle) as soon as it starts.
         ui.BeginInvoke((Action)(() => { }));
         new Thread(() => ReadCommands(ui, commands)) { IsBackground = true }.Start();
-        // An Exit run inside a dialog's own loop ends only that loop; this ends the main one.
-        var exitCheck = new System.Windows.Forms.Timer { Interval = 200 };
-        exitCheck.Tick += (_, _) => { if (RhinoApp.Exiting) Application.ExitThread(); };
-        exitCheck.Start();
         Application.Run();
         return 0;
     }

@@ -27,20 +27,17 @@ namespace Rhino
                 UiThread.BeginInvoke(method, args);
         }
 
-        /// <summary>Raises Closing, closes the open windows (dialogs included) and ends the host's message loop.</summary>
+        /// <summary>Raises Closing, then the host ends (Rhino closes with its dialogs still open).</summary>
         public static void Exit()
         {
-            Exiting = true;
             Closing?.Invoke(null, EventArgs.Empty);
-            foreach (var form in Application.OpenForms.Cast<Form>().ToList())
-                form.Close();
-            Application.ExitThread();
+            (EndHost ?? Application.ExitThread)();
         }
 
-        internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
+        /// <summary>Set by the host program; without one, Exit ends the current message loop.</summary>
+        internal static Action? EndHost;
 
-        /// <summary>Set by Exit; the host ends its loop once no dialog's loop holds it.</summary>
-        internal static bool Exiting { get; private set; }
+        internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
     }
 
     public class RhinoDoc
