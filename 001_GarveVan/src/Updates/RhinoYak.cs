@@ -34,7 +34,8 @@ internal static class RhinoYak
             $"Rhino {RhinoApp.Version.Major}", "System", "Yak.exe");
 
         // For Rhino 8 the candidate is %ProgramFiles%\Rhino 8\System\Yak.exe. The method returns
-        // null when neither location exists.
-        return System.IO.File.Exists(candidate) ? candidate : null;
+        // null when neither location exists. The full path is returned because Mono, where Program
+        // Files is empty and the candidate is relative, does not start a relative path.
+        return System.IO.File.Exists(candidate) ? System.IO.Path.GetFullPath(candidate) : null;
     }
 }
