@@ -23,6 +23,39 @@ internal static class TestSupport
 
     public static void English() => CultureInfo.CurrentUICulture = new CultureInfo("en-US");
 
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = StartUiThread();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
+    {
+        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var action in work.GetConsumingEnumerable()) action();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
+    }
+
+    /// <summary>
+    /// Runs a test's forms on one UI thread, as the host has one, with English texts; awaits in the
+    /// forms resume on its message queue, which PumpUntil pumps.
+    /// </summary>
+    public static void OnUiThread(Action test)
+    {
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo? failure = null;
+        using var done = new ManualResetEventSlim();
+        UiWork.Add(() =>
+        {
+            try { English(); test(); }
+            catch (Exception ex) { failure = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex); }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        failure?.Throw();
+    }
+
     /// <summary>A .yak as Yak builds it: a zip whose manifest.yml names the package and version.</summary>
     public static byte[] YakPackage(string name, string version)
     {

@@ -112,9 +112,8 @@ public class UpdateTests
     }
 
     [Fact]
-    public void UpdateDialog_OffersOnlyInstallableRowsAndReportsTheChoice()
+    public void UpdateDialog_OffersOnlyInstallableRowsAndReportsTheChoice() => OnUiThread(() =>
     {
-        English();
         List<UpdateInfo> updates =
         [
             new("MIBERIO_Tools", "1.5.0", "2.0.0", "u1", "stable", false, false, "—"),
@@ -132,12 +131,11 @@ public class UpdateTests
 
         using var expiredOnly = new UpdateDialog([updates[1]], "stable", true, false);
         Assert.False(Get<Button>(expiredOnly, "btnUpdateAll").Enabled || Get<Button>(expiredOnly, "btnUpdate").Enabled);
-    }
+    });
 
     [Fact]
-    public void UpdateDialog_ReinstallModeKeepsTheChannelAndOffersALocalYak()
+    public void UpdateDialog_ReinstallModeKeepsTheChannelAndOffersALocalYak() => OnUiThread(() =>
     {
-        English();
         using var dialog = new UpdateDialog([new("MIBERIO_Tools", "2.0.0", "2.0.0", "u1", "stable", false, false, "—")],
             "beta", true, true, reinstallMode: true);
         dialog.Show();
@@ -148,5 +146,5 @@ public class UpdateTests
         Get<DataGridView>(dialog, "dgvUpdates").Rows[0].Selected = true;
         Get<Button>(dialog, "btnUpdate").PerformClick();
         Assert.Equal((false, "MIBERIO_Tools", "beta"), (dialog.InstallAll, dialog.SelectedPackageId, dialog.DialogChannel));
-    }
+    });
 }
