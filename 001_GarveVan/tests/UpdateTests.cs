@@ -112,6 +112,25 @@ public class UpdateTests
     }
 
     [Fact]
+    public void RestartRhino_ClosesRhinoOnceAndHandsOverToTheRelauncher()
+    {
+        var closings = 0;
+        EventHandler count = (_, _) => closings++;
+        Rhino.RhinoApp.Closing += count;
+        // Exit ends the message loop of the calling thread, so it runs on a thread of its own.
+        var thread = new Thread(() => { RhinoRelauncher.RestartRhino(null); RhinoRelauncher.RestartRhino(null); });
+        thread.Start();
+        thread.Join();
+        Rhino.RhinoApp.Closing -= count;
+
+        Assert.Equal(1, closings);
+        var log = File.ReadAllLines(GarveVan.Logging.Logger.LogFilePath);
+        Assert.Single(log, l => l.EndsWith("RhinoRelauncher: riavvio armato, chiusura Rhino in corso."));
+        // The relauncher is a Windows batch file: here it cannot start, and that is only logged.
+        Assert.Contains(log, l => l.Contains("RhinoRelauncher: avvio relauncher fallito."));
+    }
+
+    [Fact]
     public void UpdateDialog_OffersOnlyInstallableRowsAndReportsTheChoice() => OnUiThread(() =>
     {
         List<UpdateInfo> updates =
