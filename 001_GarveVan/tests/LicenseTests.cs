@@ -152,6 +152,32 @@ public class LicenseTests
     }
 
     [Fact]
+    public void SettingsDialog_ManualApplyOutcome_IsShownAndRecorded() => OnUiThread(() =>
+    {
+        using var dialog = new SettingsDialog(new UserSettings(), stableActive: false, betaActive: false);
+        var captions = new List<string>();
+        // Answers each message box as the user would, noting its caption.
+        using var user = new System.Windows.Forms.Timer { Interval = 100 };
+        user.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+            {
+                captions.Add(box.Text);
+                box.Close();
+            }
+        };
+        user.Start();
+
+        Call(typeof(SettingsDialog), "ShowV2CResult", dialog, V2CApplyResult.Unreachable("Connection refused"));
+        Call(typeof(SettingsDialog), "ShowV2CResult", dialog, V2CApplyResult.AlreadyOk());
+
+        Assert.Equal(new[] { "Licence error", "Licence" }, captions);
+        var log = File.ReadAllLines(GarveVan.Logging.Logger.LogFilePath);
+        Assert.Contains(log, l => l.EndsWith("V2CErrorReporter: errore HaspLmUnreachable: Connection refused"));
+        Assert.Contains(log, l => l.EndsWith("V2CErrorReporter: errore HaspLmUnreachable risolto."));
+    });
+
+    [Fact]
     public void SettingsDialog_SavesTheChannelAndShowsKeysAndLicences() => OnUiThread(() =>
     {
         using var dialog = new SettingsDialog(new UserSettings(), stableActive: true, betaActive: true);
