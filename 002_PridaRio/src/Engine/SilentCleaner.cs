@@ -234,7 +234,7 @@ internal static class SilentCleaner
     }
 
     /// <summary>True when <paramref name="path"/> is one of <paramref name="roots"/> or lies below one of them.</summary>
-    private static bool IsUnder(string path, List<string> roots)
+    internal static bool IsUnder(string path, List<string> roots)
     {
         if (string.IsNullOrEmpty(path))
             return false;

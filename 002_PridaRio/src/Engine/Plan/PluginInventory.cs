@@ -165,26 +165,17 @@ internal sealed class PluginInventory
     {
         if (fileName.Length == 0)
             return PluginSource.NoFile;
-        if (IsUnder(fileName, rhino.InstallPath))
+        if (SilentCleaner.IsUnder(fileName, [rhino.InstallPath]))
             return PluginSource.RhinoFolder;
-        if (IsUnder(fileName, rhino.PackagesFolder))
+        if (SilentCleaner.IsUnder(fileName, [rhino.PackagesFolder]))
             return PluginSource.Yak;
-        if (IsUnder(fileName, MachinePackagesFolder(rhino.Version)))
+        if (SilentCleaner.IsUnder(fileName, [MachinePackagesFolder(rhino.Version)]))
             return PluginSource.MachineYak;
-        if (IsUnder(fileName, rhino.PlugInsFolder))
+        if (SilentCleaner.IsUnder(fileName, [rhino.PlugInsFolder]))
             return PluginSource.AppDataPlugIns;
-        if (IsUnder(fileName, Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles)))
+        if (SilentCleaner.IsUnder(fileName, [Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles)]))
             return PluginSource.CommonFiles;
         return PluginSource.Other;
-    }
-
-    private static bool IsUnder(string path, string folder)
-    {
-        if (string.IsNullOrEmpty(folder))
-            return false;
-        var root = folder.TrimEnd('\\', '/');
-        return path.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)
-               || path.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>The "authors" of the newest manifest.yml of a package folder, or empty.</summary>
