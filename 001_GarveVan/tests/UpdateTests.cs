@@ -88,10 +88,13 @@ public class UpdateTests
         using var server = new FileServer(new() { ["tools.yak"] = YakPackage("MIBERIO_Tools", "2.0.0") });
         var temp = Path.Combine(rhino.Root, "temp");
         Directory.CreateDirectory(temp);
-        var update = new UpdateInfo("MIBERIO_Tools", "—", "2.0.0", server.BaseUrl + "tools.yak", "stable", true, false, "—");
+        var older = Path.Combine(temp, "older.yak");
+        File.WriteAllBytes(older, YakPackage("MIBERIO_Tools", "1.5.0"));
+        Assert.True(YakInstaller.InstallLocalYak(older));
+        var update = new UpdateInfo("MIBERIO_Tools", "1.5.0", "2.0.0", server.BaseUrl + "tools.yak", "stable", false, false, "—");
 
         Assert.True(await YakInstaller.DownloadAndInstallAsync(update, temp, null));
-        Assert.Equal("2.0.0", InstalledPackageReader.GetInstalledPackages()["MIBERIO_Tools"]);
+        Assert.Equal("2.0.0", Assert.Single(InstalledPackageReader.GetInstalledPackages()).Value);
         Assert.Equal(new[] { "MIBERIO_Tools" }, YakInstaller.GetSmartPackageIds());
 
         // Reinstall: uninstall first, then the same download again.

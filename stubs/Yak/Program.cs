@@ -4,6 +4,7 @@
 // this program's System folder:
 //   list                 prints "<id> (<version>)" per installed package
 //   install <file.yak>   unpacks the .yak (a zip with manifest.yml) into <id>/<version>/
+//                        in place of any installed version of <id>: one version per package
 //   uninstall <id>       removes <id>/
 using System.IO.Compression;
 using System.Text.RegularExpressions;
@@ -83,8 +84,8 @@ internal static class Program
             }
 
             var target = Path.Combine(packages, name, version);
-            if (Directory.Exists(target))
-                Directory.Delete(target, recursive: true);
+            if (Directory.Exists(Path.Combine(packages, name)))
+                Directory.Delete(Path.Combine(packages, name), recursive: true);
             Directory.CreateDirectory(target);
             zip.ExtractToDirectory(target);
             Console.WriteLine($"Installed {name} ({version})");
