@@ -120,10 +120,15 @@ public class UpdateTests
         var closings = 0;
         EventHandler count = (_, _) => closings++;
         Rhino.RhinoApp.Closing += count;
-        // Exit ends the message loop of the calling thread, so it runs on a thread of its own.
-        var thread = new Thread(() => { RhinoRelauncher.RestartRhino(null); RhinoRelauncher.RestartRhino(null); });
+        // Exit ends the message loop of the calling thread, so it runs in a loop of its own, as Rhino's.
+        var thread = new Thread(() =>
+        {
+            using var rhino = new Form();
+            rhino.Shown += (_, _) => { RhinoRelauncher.RestartRhino(null); RhinoRelauncher.RestartRhino(null); };
+            Application.Run(rhino);
+        });
         thread.Start();
-        thread.Join();
+        Assert.True(thread.Join(20000));
         Rhino.RhinoApp.Closing -= count;
 
         Assert.Equal(1, closings);
