@@ -172,6 +172,8 @@ public class LicenseTests
         Call(typeof(SettingsDialog), "ShowV2CResult", dialog, V2CApplyResult.AlreadyOk());
 
         Assert.Equal(new[] { "Licence error", "Licence" }, captions);
+        // The dialog's own key lookup logs from the thread pool; the log is read once it is done.
+        Assert.True(PumpUntil(() => !Get<ListBox>(dialog, "lstKeys").Enabled));
         var log = File.ReadAllLines(GarveVan.Logging.Logger.LogFilePath);
         Assert.Contains(log, l => l.EndsWith("V2CErrorReporter: errore HaspLmUnreachable: Connection refused"));
         Assert.Contains(log, l => l.EndsWith("V2CErrorReporter: errore HaspLmUnreachable risolto."));
@@ -208,6 +210,7 @@ public class LicenseTests
 
         using var stableOnly = new SettingsDialog(UserSettings.Load(), stableActive: true, betaActive: false);
         stableOnly.Show();
+        Assert.True(PumpUntil(() => !Get<ListBox>(stableOnly, "lstKeys").Enabled));
         Get<Button>(stableOnly, "btnOk").PerformClick();
         Assert.Equal("stable", UserSettings.Load().Channel);
     });

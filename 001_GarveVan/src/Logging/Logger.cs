@@ -11,6 +11,7 @@ namespace GarveVan.Logging;
 internal static class Logger
 {
     private static string? _logPath;
+    private static readonly object _lock = new();
 
     /// <summary>
     /// The path is computed once and cached. If creating the folder throws, _logPath stays null and
@@ -45,11 +46,15 @@ internal static class Logger
             string line = $"[{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ}] [{level}] {message}";
             if (ex != null) line += " | " + ex.GetType().Name + ": " + ex.Message;
             // The file is opened and closed for each line, so every entry is on disk when Log
-            // returns. FileShare.Read lets the log be read during a write.
-            using var stream = new FileStream(GetLogPath(),
-                FileMode.Append, FileAccess.Write, FileShare.Read);
-            using var writer = new StreamWriter(stream);
-            writer.WriteLine(line);
+            // returns. FileShare.Read lets the log be read during a write; the lock keeps a second
+            // thread's write from being refused while the file is open.
+            lock (_lock)
+            {
+                using var stream = new FileStream(GetLogPath(),
+                    FileMode.Append, FileAccess.Write, FileShare.Read);
+                using var writer = new StreamWriter(stream);
+                writer.WriteLine(line);
+            }
         }
         catch { /* logging failure must never crash the installer */ }
     }
