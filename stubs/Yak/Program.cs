@@ -83,9 +83,10 @@ internal static class Program
                 return 1;
             }
 
-            var target = Path.Combine(packages, name, version);
-            if (Directory.Exists(Path.Combine(packages, name)))
-                Directory.Delete(Path.Combine(packages, name), recursive: true);
+            var package = Path.Combine(packages, name);
+            var target = Path.Combine(package, version);
+            if (Directory.Exists(package))
+                Directory.Delete(package, recursive: true);
             Directory.CreateDirectory(target);
             zip.ExtractToDirectory(target);
             Console.WriteLine($"Installed {name} ({version})");
