@@ -112,6 +112,14 @@ public class UpdateTests
         Assert.False(await YakInstaller.DownloadAndInstallAsync(missing, temp, null));
         Assert.False(File.Exists(Path.Combine(temp, "Gone-2.0.0.yak")));
         Assert.False(YakInstaller.InstallLocalYak(Path.Combine(temp, "not-there.yak")));
+
+        // A yak that writes much to its error stream while it lists still hands over its list.
+        var yak = Path.Combine(rhino.Root, "Rhino 9", "System", "Yak.exe");
+        File.WriteAllText(yak, "#!/bin/sh\nyes warning | head -c 200000 >&2\necho 'MIBERIO_Tools (2.0.0)'\n");
+        System.Diagnostics.Process.Start("chmod", $"+x \"{yak}\"")!.WaitForExit();
+        var listed = Task.Run(InstalledPackageReader.GetInstalledPackages);
+        Assert.True(listed.Wait(30_000));
+        Assert.Equal("2.0.0", listed.Result["MIBERIO_Tools"]);
     }
 
     [Fact]

@@ -48,6 +48,7 @@ public class GuiTests
 
         Assert.True(result.Success);
         Assert.Equal(2, result.Removed);
+        Assert.NotEmpty(result.BackupFolders);
         Assert.False(RhinoSandbox.KeyExists(key));
         Assert.False(Directory.Exists(Path.Combine(box.Rhino(8).PackagesFolder, "MIBERIO_Tools")));
         Assert.True(Directory.Exists(Path.Combine(box.Rhino(8).PackagesFolder, "AcmePack")));
@@ -90,6 +91,7 @@ public class GuiTests
 
         Assert.True(result.Success);
         Assert.Equal((2, 1), (result.KeysDeleted, result.PackagesUninstalled));
+        Assert.NotNull(result.BackupFolder);
         Assert.False(RhinoSandbox.KeyExists(smart) || RhinoSandbox.KeyExists(acme));
     }
 

@@ -47,7 +47,7 @@ namespace RenveVia
             if (dlg.ShowDialog(this) == DialogResult.OK)
             {
                 txtFilePath.Text = dlg.FileName;
-                btnApply.Enabled = true;
+                btnApply.Enabled = !UpdateApplied;
                 // Clears the previous outcome when a new file is picked.
                 SetResult(string.Empty, DesignColors.OnSurface);
             }

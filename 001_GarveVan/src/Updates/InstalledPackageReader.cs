@@ -33,10 +33,9 @@ internal static class InstalledPackageReader
         try
         {
             string yakPath = YakExePath;
-            // GetYakExePath can return the bare name "Yak.exe". File.Exists then checks that name
-            // only against the current directory, so a Yak that is only on PATH yields an empty
-            // map.
-            if (!File.Exists(yakPath))
+            // The bare name "Yak.exe" is left to the search path of Process.Start; only a full path
+            // is checked here.
+            if (Path.IsPathRooted(yakPath) && !File.Exists(yakPath))
             {
                 Logger.Warning($"InstalledPackageReader: yak.exe non trovato in {yakPath}.");
                 return installed;
@@ -58,8 +57,9 @@ internal static class InstalledPackageReader
                     return installed;
                 }
 
-                // Output is read to the end before waiting, so a full redirected pipe cannot block
-                // the wait.
+                // Both streams are read to the end before waiting, the error stream alongside, so a
+                // full redirected pipe cannot block yak or the wait.
+                _ = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit(10_000);
 

@@ -27,7 +27,7 @@ internal static class ManifestFetcher
     {
         try
         {
-            HttpResponseMessage response = await _http.GetAsync(url, ct).ConfigureAwait(false);
+            using HttpResponseMessage response = await _http.GetAsync(url, ct).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
         }

@@ -37,7 +37,7 @@ internal static class YakInstaller
             Logger.Info($"YakInstaller: download {update.PackageId} {update.AvailableVersion}");
             progress?.Report(5);
 
-            var response = await _http
+            using var response = await _http
                 .GetAsync(update.YakUrl!, HttpCompletionOption.ResponseHeadersRead, ct)
                 .ConfigureAwait(false);
 
@@ -129,8 +129,10 @@ internal static class YakInstaller
                 Logger.Warning("YakInstaller: impossibile avviare yak.exe.");
                 return false;
             }
+            // The error stream is read alongside, so yak cannot block on a full pipe.
+            var stderrTask = proc.StandardError.ReadToEndAsync();
             var stdout = proc.StandardOutput.ReadToEnd();
-            var stderr = proc.StandardError.ReadToEnd();
+            var stderr = stderrTask.Result;
             proc.WaitForExit();
 
             if (!string.IsNullOrWhiteSpace(stdout))
@@ -176,8 +178,10 @@ internal static class YakInstaller
         {
             using var proc = Process.Start(psi);
             if (proc == null) { Logger.Warning("YakInstaller: impossibile avviare yak.exe (uninstall)."); return false; }
+            // The error stream is read alongside, so yak cannot block on a full pipe.
+            var stderrTask = proc.StandardError.ReadToEndAsync();
             var stdout = proc.StandardOutput.ReadToEnd();
-            var stderr = proc.StandardError.ReadToEnd();
+            var stderr = stderrTask.Result;
             proc.WaitForExit();
 
             if (!string.IsNullOrWhiteSpace(stdout))

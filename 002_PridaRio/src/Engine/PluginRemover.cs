@@ -134,6 +134,7 @@ internal static class PluginRemover
                 result.SkippedReason = "Backup failed";
                 return result;
             }
+            result.BackupFolders.Add(folder);
         }
 
         // Uninstall packages first, remember which ones worked.

@@ -119,11 +119,13 @@ internal static class ProfileCleanupRunner
             {
                 foreach (var (_, f) in backups)
                     TryDelete(f);
+                result.BackupFolders.Clear();
                 result.BackupError = PluginHives.ShortName(hive);
                 log.Report("[Clean] Backup failed — nothing removed.");
                 return result;
             }
             backups.Add((entries, folder));
+            result.BackupFolders.Add(folder);
         }
 
         // --- Migrated plug-in keys: exact-path delete with pre-delete verification ---

@@ -55,7 +55,7 @@ internal static class RhpFrameworkInspector
         }
         catch (IOException)
         {
-            return RhpFramework.Unknown; // held open or removed mid-read
+            throw; // held open or removed mid-read: Inspect answers Unknown without caching it
         }
     }
 

@@ -151,12 +151,14 @@ internal static class SilentCleaner
         }
         Console.WriteLine($"[PridaRio] [{rhino.Version}] Uninstalling Yak packages...");
         var failedPackageFolders = new List<string>();
+        int attempted = 0;
         try
         {
             foreach (var id in packages)
             {
                 Console.WriteLine($"[PridaRio] [{rhino.Version}] Yak uninstall: {id}");
                 var ok = Task.Run(() => YakUninstaller.UninstallAsync(id, rhino, progress)).GetAwaiter().GetResult();
+                attempted++;
                 if (!ok)
                 {
                     issue = true;
@@ -170,6 +172,8 @@ internal static class SilentCleaner
         {
             Console.WriteLine($"[PridaRio] [{rhino.Version}] Yak error: {ex.Message}");
             issue = true;
+            // The package that threw and those after it were not uninstalled, so they count as failed.
+            failedPackageFolders.AddRange(packages.Skip(attempted).Select(id => Path.Combine(rhino.PackagesFolder, id)));
         }
 
         // A failed 'yak uninstall' leaves the package in place: removing its found registry key would kill
