@@ -174,9 +174,9 @@ public class GarveVanPlugin : PlugIn
                 RhinoApp.InvokeOnUiThread((Action)(() => ShowXmlPreview(stableUrl, stableXml)));
                 stableEntries = ManifestParser.Parse(stableXml, RhinoVersionHelper.GetManifestBaseUrl("stable"), rhinoMajor);
             }
-            catch (ManifestFetchException ex_stable)
+            catch (ManifestFetchException ex)
             {
-                Logger.Warning("OnLoad: manifest stable: " + ex_stable.Message);
+                Logger.Warning("OnLoad: manifest stable: " + ex.Message);
             }
         }
 
@@ -191,9 +191,9 @@ public class GarveVanPlugin : PlugIn
                 RhinoApp.InvokeOnUiThread((Action)(() => ShowXmlPreview(betaUrl, betaXml)));
                 betaEntries = ManifestParser.Parse(betaXml, RhinoVersionHelper.GetManifestBaseUrl("beta"), rhinoMajor);
             }
-            catch (ManifestFetchException ex_beta)
+            catch (ManifestFetchException ex)
             {
-                Logger.Warning("OnLoad: manifest beta: " + ex_beta.Message);
+                Logger.Warning("OnLoad: manifest beta: " + ex.Message);
             }
         }
 
@@ -437,7 +437,7 @@ public class GarveVanPlugin : PlugIn
                     // Pause so the user can read the line before the next package
                     progress.UpdateProgress(statusMsg, nextPercent, $"{upd.PackageId} installed. Waiting before next package...");
                     // The pause happens only after a success.
-                    await System.Threading.Tasks.Task.Delay(1500).ConfigureAwait(false);
+                    await Task.Delay(1500).ConfigureAwait(false);
                 }
                 else
                 {
@@ -506,7 +506,7 @@ public class GarveVanPlugin : PlugIn
             progress.UpdateProgress(Strings.Plugin_Progress_Done, 100, ok ? "installed" : "failed");
 
             // A short pause lets the final status show before the dialog closes.
-            await System.Threading.Tasks.Task.Delay(300).ConfigureAwait(false);
+            await Task.Delay(300).ConfigureAwait(false);
 
             RhinoApp.InvokeOnUiThread((Action)(() =>
             {
@@ -574,7 +574,7 @@ public class GarveVanPlugin : PlugIn
 
         // Each call opens, appends and closes the file, so every line is on disk even if Rhino
         // exits. FileShare.Read lets the log be read while a write is in progress.
-        void Ev(string level, string msg)
+        void WriteLog(string level, string msg)
         {
             try
             {
@@ -588,20 +588,20 @@ public class GarveVanPlugin : PlugIn
             }
         }
 
-        Ev("INFO", "V2C auto-apply: avvio background task.");
+        WriteLog("INFO", "V2C auto-apply: avvio background task.");
 
-        // Phase 1: apply local V2C (placed manually in target/ or copied by installer to inbox/)
+        // Apply local V2C (placed manually in target/ or copied by installer to inbox/)
         if (keys.Count == 0)
         {
-            Ev("INFO", "Nessuna chiave HASP rilevata.");
+            WriteLog("INFO", "Nessuna chiave HASP rilevata.");
             return;
         }
 
         // The same local log callback is passed on, so the updater's messages go to this file.
-        var localSummary = await LicenseAutoUpdater.RunAsync(keys, ct, Ev).ConfigureAwait(false);
+        var localSummary = await LicenseAutoUpdater.RunAsync(keys, ct, WriteLog).ConfigureAwait(false);
         ReportLicenseResult(localSummary);
 
-        Ev("INFO", "V2C auto-apply: background task completato.");
+        WriteLog("INFO", "V2C auto-apply: background task completato.");
     }
 
     /// <summary>

@@ -12,8 +12,8 @@ internal static class FeatureView
 
     internal static string? KnownName(int fid) => fid switch   // null per un feature_id ignoto
     {
-        3 => "Beta",
-        1 => "Stable",
+        HaspFeatures.FEATURE_BETA => "Beta",
+        HaspFeatures.FEATURE_STABLE => "Stable",
         _ => null,
     };
 }

@@ -180,8 +180,8 @@ internal class HaspFeatureReaderTests
         bool stable = false, beta = false;
         foreach (var fid in active)
         {
-            if (fid == 1) stable = true;
-            if (fid == 3) beta = true;
+            if (fid == HaspFeatures.FEATURE_STABLE) stable = true;
+            if (fid == HaspFeatures.FEATURE_BETA) beta = true;
         }
         Console.WriteLine($"✅ Feature STABLE (1): {stable}");
         Console.WriteLine($"✅ Feature BETA (3): {beta}");
@@ -190,8 +190,8 @@ internal class HaspFeatureReaderTests
     internal void TestIsFeatureActive()
     {
         Console.WriteLine("\n=== TestIsFeatureActive ===");
-        bool stable = HaspReader.IsFeatureActive(1);
-        bool beta = HaspReader.IsFeatureActive(3);
+        bool stable = HaspReader.IsFeatureActive(HaspFeatures.FEATURE_STABLE);
+        bool beta = HaspReader.IsFeatureActive(HaspFeatures.FEATURE_BETA);
 
         Console.WriteLine($"FEATURE_STABLE (1): {stable}");
         Console.WriteLine($"FEATURE_BETA (3): {beta}");

@@ -14,8 +14,8 @@ internal static class Strings
     /// <summary>
     /// One manager per supported language, keyed by two-letter ISO language code.
     /// </summary>
-    private static readonly IReadOnlyDictionary<string, System.Resources.ResourceManager> _managers;
-    private static readonly System.Resources.ResourceManager _neutral;
+    private static readonly IReadOnlyDictionary<string, ResourceManager> _managers;
+    private static readonly ResourceManager _neutral;
 
     /// <summary>
     /// Constructing a ResourceManager does not read the resource yet. A missing embedded resource

@@ -3,9 +3,9 @@ using System.Reflection;
 namespace GarveVan.Updates;
 
 /// <summary>
-/// Utility per l'auto-update del plugin GarveVan stesso (SM-16).
+/// Utility per l'auto-update del plugin GarveVan stesso.
 /// <see cref="OwnVersion"/> legge la InformationalVersion embed-data dall'assembly (preferita)
-/// con fallback su <see cref="Version"/>; fonte di verità il tag git di release (ADR-002, SM-15).
+/// con fallback su <see cref="Version"/>; fonte di verità il tag git di release.
 /// <see cref="ShouldSkip"/> blocca auto-download se la versione disponibile non è strettamente
 /// superiore a quella embed-data nel .rhp in esecuzione — indipendente da qualsiasi cache su disco.
 /// </summary>

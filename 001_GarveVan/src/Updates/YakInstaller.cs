@@ -11,7 +11,7 @@ using GarveVan.Logging;
 namespace GarveVan.Updates;
 
 /// <summary>
-/// Scarica e installa un pacchetto YAK tramite yak.exe (official path, ADR-002).
+/// Scarica e installa un pacchetto YAK tramite yak.exe (official path).
 /// </summary>
 internal static class YakInstaller
 {
