@@ -60,7 +60,7 @@ internal enum RhpFramework
 }
 
 /// <summary>
-/// Result of <see cref="FilesCleaner.SilentClean"/>, so a caller can pass it on through its
+/// Result of <see cref="SilentCleaner.Run"/>, so a caller can pass it on through its
 /// exit code.
 /// </summary>
 internal enum SilentCleanOutcome

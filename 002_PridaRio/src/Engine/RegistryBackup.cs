@@ -70,7 +70,7 @@ internal static class RegistryBackup
         {
             var manifest = JsonSerializer.Deserialize<BackupManifest>(File.ReadAllText(path), JsonOptions);
             // A manifest with a FormatVersion above 4 is treated as unreadable, not partly read.
-            if (manifest == null || manifest.FormatVersion > 4)
+            if (manifest == null || manifest.FormatVersion > BackupManifest.CurrentFormatVersion)
                 return null;
             if (manifest.Entries == null || manifest.Files == null)
                 return null;                                  // not a backup manifest

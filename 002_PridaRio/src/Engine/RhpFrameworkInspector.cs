@@ -96,25 +96,25 @@ internal static class RhpFrameworkInspector
     /// </summary>
     private static RhpFramework FromCoreLibrary(MetadataReader md)
     {
-        var facadesOnly = false;
-        var managed = false;
-        var coreRuntime = false;
+        var referencesNetStandard = false;
+        var referencesMscorlib = false;
+        var referencesSystemRuntime = false;
         foreach (var handle in md.AssemblyReferences)
         {
             var name = md.GetString(md.GetAssemblyReference(handle).Name);
-            managed |= name.Equals("mscorlib", StringComparison.OrdinalIgnoreCase);
-            coreRuntime |= name.Equals("System.Runtime", StringComparison.OrdinalIgnoreCase);
-            facadesOnly |= name.Equals("netstandard", StringComparison.OrdinalIgnoreCase);
+            referencesMscorlib |= name.Equals("mscorlib", StringComparison.OrdinalIgnoreCase);
+            referencesSystemRuntime |= name.Equals("System.Runtime", StringComparison.OrdinalIgnoreCase);
+            referencesNetStandard |= name.Equals("netstandard", StringComparison.OrdinalIgnoreCase);
         }
         // Precedence is netstandard, then System.Runtime, then mscorlib. For example, an assembly
         // referencing both mscorlib and System.Runtime is reported as NetCore.
-        if (facadesOnly)
+        if (referencesNetStandard)
             return RhpFramework.NetStandard;
-        if (coreRuntime)
+        if (referencesSystemRuntime)
             return RhpFramework.NetCore;
         // An assembly that references none of the three core libraries is Unknown, even though it
         // is managed.
-        return managed ? RhpFramework.NetFramework : RhpFramework.Unknown;
+        return referencesMscorlib ? RhpFramework.NetFramework : RhpFramework.Unknown;
     }
 
     /// <summary>

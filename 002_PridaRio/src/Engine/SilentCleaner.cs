@@ -2,7 +2,7 @@ using Microsoft.Win32;
 
 namespace PridaRio.Engine;
 
-/// <summary>Headless cleaning run for --silent mode (used by the installer). Operates on HKCU only.</summary>
+/// <summary>Headless cleaning run for --install mode (used by the installer). Operates on HKCU only.</summary>
 internal static class SilentCleaner
 {
     public static SilentCleanOutcome Run(bool rhino8, bool rhino9)
@@ -49,7 +49,7 @@ internal static class SilentCleaner
         return anyIssue ? SilentCleanOutcome.Partial : SilentCleanOutcome.Ok;
     }
 
-    /// <summary>Silent machine-wide fix (--silent --machine): migrated plug-ins on the Local Machine hive only.</summary>
+    /// <summary>Silent machine-wide fix (--install --machine): migrated plug-ins on the Local Machine hive only.</summary>
     public static bool RunMachine(bool cleanV9)
     {
         Console.WriteLine("[PridaRio] Silent machine-wide mode started");
@@ -60,8 +60,8 @@ internal static class SilentCleaner
             return true;
         }
 
-        var rhino = RhinoDetector.Detect().FindAll(r => r.Version >= 9);
-        if (rhino.Count == 0)
+        var installs = RhinoDetector.Detect().FindAll(r => r.Version >= 9);
+        if (installs.Count == 0)
         {
             Console.WriteLine("[PridaRio] Rhino 9 not detected — skipping");
             return true;
@@ -69,7 +69,7 @@ internal static class SilentCleaner
 
         var log = FileLog.Create("r9-machine", new ConsoleProgress(), FileLog.MachineFolder);
         var ok = true;
-        foreach (var r in rhino)
+        foreach (var r in installs)
         {
             // Each install has its own try block, so one failure does not skip the others. ok
             // stays false once any install fails.
@@ -141,11 +141,11 @@ internal static class SilentCleaner
             IEnumerable<FileBackupRequest> files =
                 packages.Select(id => new FileBackupRequest(Path.Combine(rhino.PackagesFolder, id), BackupFileReason.YakPackage))
                 .Concat(pluginFolders.Select(f => new FileBackupRequest(f, BackupFileReason.PluginFolder)));
-            var blog = FileLog.Create("profile-clean", new ConsoleProgress());
+            var backupLog = FileLog.Create("profile-clean", new ConsoleProgress());
             // A null result means the backup failed, and then nothing at all is removed.
-            if (RegistryBackup.Create(keys.Select(k => BackupKey.FromHkcuPath(k, "Norviren plug-in key")).ToList(), blog, null, files, true) == null)
+            if (RegistryBackup.Create(keys.Select(k => BackupKey.FromHkcuPath(k, "Norviren plug-in key")).ToList(), backupLog, null, files, true) == null)
             {
-                Console.WriteLine($"[PridaRio] [{rhino.Version}] Backup failed — Yak packages, folders and keys kept. Log: {blog.FilePath}");
+                Console.WriteLine($"[PridaRio] [{rhino.Version}] Backup failed — Yak packages, folders and keys kept. Log: {backupLog.FilePath}");
                 return false;
             }
         }

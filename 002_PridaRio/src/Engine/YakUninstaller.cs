@@ -33,15 +33,15 @@ internal static class YakUninstaller
 
     public static async Task<List<string>> GetInstalledPackageIdsAsync(RhinoInstallInfo rhino)
     {
-        string request = YakExePathResolver(rhino);
+        string yakExe = YakExePathResolver(rhino);
         // A missing Yak.exe gives the same empty list as having no packages.
-        if (!File.Exists(request))
+        if (!File.Exists(yakExe))
         {
             return new List<string>();
         }
 
         // Output is parsed whatever the exit code, and also after a timeout.
-        YakRunResult result = await RunYakAsync(request, "list");
+        YakRunResult result = await RunYakAsync(yakExe, "list");
         return ParsePackageList(result.Output);
     }
 
@@ -66,8 +66,8 @@ internal static class YakUninstaller
     /// </summary>
     public static async Task<bool> UninstallAsync(string packageId, RhinoInstallInfo rhino, IProgress<string>? progress)
     {
-        string request = YakExePathResolver(rhino);
-        if (!File.Exists(request))
+        string yakExe = YakExePathResolver(rhino);
+        if (!File.Exists(yakExe))
         {
             progress?.Report($"[SKIP] Yak.exe not found for Rhino {rhino.Version}");
             return false;
@@ -83,7 +83,7 @@ internal static class YakUninstaller
 
         progress?.Report($"[Yak] Uninstalling {packageId} (Rhino {rhino.Version})…");
 
-        YakRunResult result = await RunYakAsync(request, $"uninstall {packageId}");
+        YakRunResult result = await RunYakAsync(yakExe, $"uninstall {packageId}");
         // Checked even when Yak failed, because an exit code of 0 alone is not taken as success.
         bool folderGone = !Directory.Exists(Path.Combine(rhino.PackagesFolder, packageId));
         bool succeeded = result.ExitCode == 0 && folderGone;
