@@ -70,19 +70,19 @@ internal static class Program
 
         if (summary.HaspLmUnreachable)
         {
-            string irregularText = summary.TotalApplied > 0
+            string interruptionDetails = summary.TotalApplied > 0
                 ? $"Aggiornamenti già applicati prima dell'interruzione: {summary.TotalApplied}.\n"
                 : string.Empty;
             // Keys with no result were never processed because the run stopped. For example, 3
             // keys and 1 result gives "Chiavi non elaborate: 2".
             int notChecked = keys.Count - summary.Results.Count;
             if (notChecked > 0)
-                irregularText += $"Chiavi non elaborate: {notChecked}.\n";
+                interruptionDetails += $"Chiavi non elaborate: {notChecked}.\n";
 
             MessageBox.Show(
                 "Il servizio Sentinel License Manager non è raggiungibile su localhost:1947 " +
                 "durante l'applicazione degli aggiornamenti.\n" +
-                irregularText +
+                interruptionDetails +
                 "Verificare che il servizio «Sentinel LDK License Manager» sia avviato e riprovare.",
                 "HASP License Manager non disponibile",
                 MessageBoxButtons.OK,

@@ -82,11 +82,11 @@ namespace RenveVia
                     // An already-applied licence counts as success and is still confirmed to the
                     // server.
                     var msg    = result.AlreadyApplied ? "Licenza già applicata (confermata al server)." : (result.SuccessMessage ?? "Licenza applicata con successo.");
-                    var reason = result.AlreadyApplied ? "Licenza già applicata alla chiave." : (result.SuccessMessage ?? "Licenza applicata con successo.");
+                    var note   = result.AlreadyApplied ? "Licenza già applicata alla chiave." : (result.SuccessMessage ?? "Licenza applicata con successo.");
                     // Confirmation is awaited before UpdateApplied is set, so if it throws, the
                     // catch reports an error and UpdateApplied stays false, leaving Apply
                     // available to retry.
-                    await LicenseServerClient.ConfirmLicenseAsync(_haspId, Path.GetFileName(txtFilePath.Text), reason);
+                    await LicenseServerClient.ConfirmLicenseAsync(_haspId, Path.GetFileName(txtFilePath.Text), note);
                     SetResult(msg, result.AlreadyApplied ? DesignColors.OnSurfaceVariant : DesignColors.PrimaryFixed);
                     Logging.Logger.Info("frmKeyDetail: aggiornamento applicato per " + _haspId + ".");
                     UpdateApplied    = true;

@@ -233,12 +233,12 @@ public class frmLicense : Form
 
             if (result.Success)
             {
-                string alreadyMsg = result.AlreadyApplied
+                string note = result.AlreadyApplied
                     ? "Licenza già applicata alla chiave."
                     : (result.SuccessMessage ?? "Licenza applicata con successo.");
                 // The server is confirmed before the key is marked fixed. If this call throws, the
                 // catch reports it and the key stays in error even though the file was applied.
-                await LicenseServerClient.ConfirmLicenseAsync(haspId, filename, alreadyMsg).ConfigureAwait(true);
+                await LicenseServerClient.ConfirmLicenseAsync(haspId, filename, note).ConfigureAwait(true);
                 Logger.Info("Aggiornamento V2C manuale completato per " + haspId + ".");
                 MarkFixed(haspId, result.AlreadyApplied ? "Già applicato (manuale)" : "Aggiornato manualmente");
                 SetFixedResult(result.AlreadyApplied
